@@ -128,3 +128,13 @@ static class Speech {
     }
   }
 }
+
+// Déclarations seules : le contenu vient avec son propre ticket.
+static class Edit {
+  public static string ClaudePath { get { return null; } }
+  public static void Handle(HttpListenerRequest req, HttpListenerResponse res, string path, string method) {
+    Program.SendJson(res, 404, JsonHelper.New("error", "Introuvable"));
+  }
+  public static void AutoMontage(string id, int clip) { }
+  public static void Probe(string video, out int width, out int height, out double duration) { width = height = 0; duration = 0; }
+}

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using J = JsonHelper;
 
 // Historique des games : une par match, stockée en JSON dans data/parties/.
 static class Games

@@ -70,7 +70,7 @@ internal static class JsonHelper
         return v == null ? null : (v as string ?? System.Convert.ToString(v, CultureInfo.InvariantCulture));
     }
 
-    public static double Num(Dictionary<string, object> d, string key, double fallback)
+    public static double Num(Dictionary<string, object> d, string key, double fallback = 0)
     {
         object v = Get(d, key);
         if (v == null || v is bool) return fallback;

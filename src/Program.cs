@@ -21,6 +21,7 @@ internal static class Program
 {
     public const string Version = "1.6.0";
     public const string Caption = "Riftplay";
+    public const string DataUrl = "https://updates.example"; // site du programme (version.json)
     private const string Signature = "Riftplay"; // texte renvoyé par /api/ping
     private const int PortCount = 10;
     // Mode test : les chemins, le port, le mutex et le point de terminaison d'Analyse

@@ -1,0 +1,57 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+
+// Lance Riftplay.exe en mode test (processus à part, sous Mono) et parle à son API.
+sealed class ProgramHost : IDisposable
+{
+    public readonly string DataDir = Path.Combine(Path.GetTempPath(), "riftplay-test-" + Guid.NewGuid().ToString("N"));
+    public int Port;
+    readonly Process process;
+
+    public ProgramHost(params string[] args)
+    {
+        Directory.CreateDirectory(DataDir);
+        string exe = typeof(Program).Assembly.Location;
+        var psi = new ProcessStartInfo("mono", "\"" + exe + "\" --sans-fenetre \"--dossier-donnees=" + DataDir + "\" " + string.Join(" ", args))
+            { UseShellExecute = false };
+        psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+        process = Process.Start(psi);
+        string portFile = Path.Combine(DataDir, "_local", "port.txt");
+        for (int i = 0; i < 150 && Port == 0; i++)
+        {
+            Thread.Sleep(200);
+            try { Port = int.Parse(File.ReadAllText(portFile).Trim()); } catch { }
+        }
+        if (Port == 0) throw new Exception("Riftplay n'a pas démarré.");
+    }
+
+    public HttpStatusCode Call(string method, string path, string body, out string text)
+    {
+        var req = (HttpWebRequest)WebRequest.Create("http://localhost:" + Port + path);
+        req.Method = method; req.Proxy = null; req.Timeout = 60000;
+        if (method == "POST")
+        {
+            req.Headers["X-Riftplay"] = "1";
+            byte[] b = Encoding.UTF8.GetBytes(body ?? "{}");
+            using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length);
+        }
+        HttpWebResponse res;
+        try { res = (HttpWebResponse)req.GetResponse(); }
+        catch (WebException e) when (e.Response != null) { res = (HttpWebResponse)e.Response; }
+        using (res) using (var r = new StreamReader(res.GetResponseStream(), Encoding.UTF8))
+        { text = r.ReadToEnd(); return res.StatusCode; }
+    }
+
+    public string Get(string path) { string t; Call("GET", path, null, out t); return t; }
+
+    public void Dispose()
+    {
+        try { string t; Call("POST", "/api/quitter", null, out t); } catch { }
+        if (!process.WaitForExit(10000)) try { process.Kill(); } catch { }
+        try { Directory.Delete(DataDir, true); } catch { }
+    }
+}
