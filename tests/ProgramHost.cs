@@ -5,9 +5,14 @@ using System.Net;
 using System.Text;
 using System.Threading;
 
+// Les tests partagent l'état statique du programme (Program.DataDir…) : un à la fois.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 // Lance Riftplay.exe en mode test (processus à part, sous Mono) et parle à son API.
 sealed class ProgramHost : IDisposable
 {
+    // racine du dépôt (tests/bin/Debug/net48/ → ../../../..)
+    public static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(ProgramHost).Assembly.Location), "../../../.."));
     public readonly string DataDir = Path.Combine(Path.GetTempPath(), "riftplay-test-" + Guid.NewGuid().ToString("N"));
     public int Port;
     readonly Process process;
