@@ -11,8 +11,8 @@ using System.Threading;
 // Lance Riftplay.exe en mode test (processus à part, sous Mono) et parle à son API.
 sealed class ProgramHost : IDisposable
 {
-    // racine du dépôt (tests/bin/Debug/net48/ → ../../../..)
-    public static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(ProgramHost).Assembly.Location), "../../../.."));
+    // racine du dépôt (tests/bin/Debug/net48/ → ../../../.. ; CodeBase : le lanceur copie l'assemblage ailleurs)
+    public static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(ProgramHost).Assembly.CodeBase).LocalPath), "../../../.."));
     public readonly string DataDir = Path.Combine(Path.GetTempPath(), "riftplay-test-" + Guid.NewGuid().ToString("N"));
     public int Port;
     readonly Process process;
