@@ -15,7 +15,7 @@ static class Tray
     public static void Run()
     {
         ui = new Control();
-        ui.CreateControl();
+        IntPtr handle = ui.Handle; // crée la fenêtre cachée qui reçoit les BeginInvoke
         ContextMenuStrip menu = new ContextMenuStrip();
         menu.Items.Add("Ouvrir Riftplay", null, (s, e) => Program.OpenWindow(Program.Port));
         menu.Items.Add("Quitter", null, (s, e) => Quit());
