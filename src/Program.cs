@@ -193,7 +193,7 @@ internal static class Program
             HttpListener l = new HttpListener();
             l.Prefixes.Add("http://localhost:" + p + "/"); // localhost seul : pas d'accès depuis le réseau
             try { l.Start(); Port = p; File.WriteAllText(PortFile, p.ToString(CultureInfo.InvariantCulture)); return l; }
-            catch (HttpListenerException) { l.Close(); }
+            catch (Exception e) when (e is HttpListenerException || e is System.Net.Sockets.SocketException) { l.Close(); } // Mono : port pris = SocketException
         }
         return null;
     }
