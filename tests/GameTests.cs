@@ -27,7 +27,7 @@ public class GameTests
             File.WriteAllText(file, J.Write(s));
         }
         return Process.Start(new ProcessStartInfo("dotnet", "\"" + Root + "/stubs/live/bin/Debug/net10.0/live.dll\" \"" + file
-            + "\" --port=" + port + " --speed=" + speed + " --close-after=3") { UseShellExecute = false, RedirectStandardOutput = true });
+            + "\" --port=" + port + " --speed=" + speed) { UseShellExecute = false, RedirectStandardOutput = true });
     }
 
     static ProgramHost Host(int port) { return new ProgramHost("--sans-processus", "--live-url=http://127.0.0.1:" + port + "/liveclientdata/"); }
@@ -57,9 +57,12 @@ public class GameTests
             var running = Wait(() => Game(host, "en cours"), 20);
             Assert.True(J.Bool(running, "live", false));
             Assert.Equal("jeu", J.Str(J.Obj(host.Get("/api/etat")), "lol"));
+            string t; // pas de suppression sous les pieds de l'enregistreur
+            Assert.Equal((HttpStatusCode)409, host.Call("POST", "/api/partie/" + J.Str(running, "id") + "/supprimer", "{\"mode\":\"tout\"}", out t));
             string id = J.Str(Wait(() => Game(host, "terminée"), 40), "id");
             var g = J.Obj(host.Get("/api/partie/" + id));
             Assert.Equal("Win", J.Str(g, "result"));
+            Assert.Equal("fin de la game", J.Str(g, "endReason"));
             Assert.Equal("Aatrox", J.Str(g, "champion"));
             Assert.Equal("ORDER", J.Str(g, "team"));
             Assert.Equal("6/1/2", string.Join("/", new[] { "k", "d", "a" }.Select(k => J.Num(J.GetDictionary(g, "kda"), k))));
