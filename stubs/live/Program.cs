@@ -1,8 +1,10 @@
 // Stand-in for the game's Live Client Data API (League of Legends, https://127.0.0.1:2999/liveclientdata/),
-// in plain HTTP. It plays a scenario file: game time runs with the clock times --speed, events show up once
-// their EventTime has passed, and each player's scores come from those events (kills, deaths, assists) and
-// from the time (creep score, ward score, level). Some seconds after GameEnd it stops answering and exits,
-// as a closed game does. A scenario without "activePlayer" is a spectator: /activeplayer answers 404.
+// in plain HTTP: gamestats, activeplayer, playerlist, eventdata. It plays a scenario file (see partie.json:
+// gameMode, mapName, mapNumber, activePlayer, ten players, timed events): game time runs with the clock times
+// --speed and stops at GameEnd, events show up once their EventTime has passed, and each player's scores come
+// from those events (kills, deaths, assists) and from the time (csPerMin, wardPerMin, level +1 per 100 s).
+// --close-after seconds after GameEnd it stops answering and exits, as a closed game does. A scenario without
+// "activePlayer" is a spectator: /activeplayer answers 404.
 // Usage: dotnet live.dll SCENARIO.json [--port=2999] [--speed=1] [--close-after=10]
 using System.Globalization;
 using System.Text.Json.Nodes;
