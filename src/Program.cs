@@ -194,6 +194,7 @@ internal static class Program
             l.Prefixes.Add("http://localhost:" + p + "/"); // localhost seul : pas d'accès depuis le réseau
             try { l.Start(); Port = p; File.WriteAllText(PortFile, p.ToString(CultureInfo.InvariantCulture)); return l; }
             catch (HttpListenerException) { l.Close(); }
+            catch (System.Net.Sockets.SocketException) { l.Close(); } // Mono : port déjà pris
         }
         return null;
     }
