@@ -20,7 +20,7 @@ const post = (p, b, raw) => call(p, { method: 'POST', headers: { 'X-Riftplay': '
 const EDIT = {
   status: () => get('/api/edit/moteur'),
   download: () => post('/api/edit/moteur/telecharger'),
-  montage: (id, n) => post('/api/edit/montage', { id, n }),
+  montage: (id, n) => post('/api/edit/montage', { id, clip: n }),
   resume: id => post('/api/edit/resume', { id }),
   job: j => get('/api/edit/etat?job=' + encodeURIComponent(j))
 };
@@ -56,7 +56,7 @@ async function poll() {
     'OBS : <span class="' + (s.obsError ? 'err' : '') + '">' + h(s.obs) + (s.obsError ? ' — ' + h(s.obsError) : '') + '</span>'
       + (s.obsConfigured ? '' : ' <a onclick="obsCfg()">configurer</a>'),
     g ? 'Game : <b>' + h(g.champion || '?') + '</b> ' + mmss(g.gameTime) + ' ' + kda(g.kda) + (g.rec ? ' <b class="err">● REC</b>' : ' (vidéo ' + h(g.videoStatus) + ')')
-      + (g.videoError ? ' <span class="err">' + h(g.videoError) + '</span>' : '') : '',
+      + (g.videoError && !(s.obsError && g.videoError.includes(s.obsError)) ? ' <span class="err">' + h(g.videoError) + '</span>' : '') : '',
     'v' + h(s.version) + (u.available ? ' <a onclick="show(\'set\')">mise à jour ' + h(u.available) + '</a>' : '') + (s.test ? ' (test)' : ''),
     s.freeGb >= 0 ? '<span title="' + h(s.videosDir) + '">' + s.freeGb.toFixed(1) + ' Go libres</span>' : '',
     s.moments ? 'Moments forts : ' + h(s.moments) : ''
@@ -79,12 +79,13 @@ async function loadList() {
 async function openGame(id) {
   const g = await get('/api/partie/' + id);
   if (!res(g)) return;
+  if (!G || G.id !== id) $('#view').scrollTop = 0;
   G = g; view = 'game';
   const v = g.video || {};
   $('#view').innerHTML = `<div id="g-head"></div>
-  <div class="box">${v.status === 'ok' ? `<video id="vid" controls preload="metadata" src="/video/${id}"></video>
-    <small>Touche R : recule de ${R.seekBack} s.</small>` : `<p class="dim">Vidéo ${h(v.status)}. ${h(v.error)}</p>`}</div>
-  <div class="cols"><div>
+  <div class="top"><div class="box">${v.status === 'ok' ? `<video id="vid" controls preload="metadata" src="/video/${id}"></video>
+    <small>Touche R : recule de ${R.seekBack} s.</small>` : `<p class="dim">Vidéo ${h(v.status)}. ${h(v.error)}</p>`}</div><div class="box ev" id="g-ev"></div></div>
+  <div class="${R.featClips || R.featEdit ? 'cols' : ''}"><div>
     <div class="box" id="g-clips"${R.featClips ? '' : ' hidden'}><h3>Clips</h3><div id="ff"></div>
       <div class="row">Début <input id="c-s" type="number" step="0.1" style="width:80px"><button onclick="cpos('c-s')">= position</button>
         Fin <input id="c-e" type="number" step="0.1" style="width:80px"><button onclick="cpos('c-e')">= position</button></div>
@@ -99,7 +100,7 @@ async function openGame(id) {
     <div class="box" id="g-ed"${R.featEdit ? '' : ' hidden'}><h3>Montage</h3><div id="eng"></div>
       <div class="row"><button onclick="resume()">Résumé du match</button><small>Montage d'un clip : bouton « Montage » de la liste des clips.</small></div><div id="ejob"></div></div>
   </div><div>
-    <div class="box" id="g-notes"></div><div class="box" id="g-mk"></div><div class="box ev" id="g-ev"></div><div class="box" id="g-pl"></div>
+    <div class="box" id="g-notes"></div><div class="box" id="g-mk"></div><div class="box" id="g-pl"></div>
   </div></div>`;
   drawGame();
   if (R.featClips) ffmpeg();
@@ -125,7 +126,7 @@ function drawGame() {
   $('#g-mk').innerHTML = '<h3>Repères</h3>' + (g.custom || []).map((m, i) => `<div><a onclick="seek(${m.t})">${mmss(m.t)}</a> ${h(m.text)} <a onclick="delMark(${i})" title="Supprimer">✕</a></div>`).join('')
     + '<div class="row"><input id="mk" placeholder="Texte du repère" style="flex:1"><button onclick="addMark()">Repère à la position de la vidéo</button></div>';
   $('#g-ev').innerHTML = '<h3>Événements</h3>' + (g.events || []).map(e => `<div><a onclick="seek(${e.EventTime - o})">${mmss(e.EventTime)}</a> ${h(EVN[e.EventName] || e.EventName)}
-    ${h([e.KillerName, e.VictimName && '→ ' + e.VictimName, e.KillStreak && '×' + e.KillStreak, e.DragonType, e.Result].filter(x => x).join(' '))}</div>`).join('');
+    ${h([e.KillerName, e.VictimName && '→ ' + e.VictimName, e.KillStreak && '×' + e.KillStreak, e.DragonType, RES[e.Result] || e.Result].filter(x => x).join(' '))}</div>`).join('');
   $('#g-pl').innerHTML = '<h3>Joueurs</h3><table><tr><th>Équipe</th><th>Champion</th><th>Joueur</th><th>K/D/A</th><th>CS</th><th>Niv.</th></tr>'
     + (g.players || []).map(p => { const s = p.scores || {}; return `<tr><td>${p.team === 'ORDER' ? 'Bleue' : 'Rouge'}</td><td>${h(p.champion)}</td><td>${h(p.riotId || p.summonerName)}${p.isBot ? ' (bot)' : ''}</td><td>${s.kills}/${s.deaths}/${s.assists}</td><td>${s.cs}</td><td>${p.level}</td></tr>`; }).join('') + '</table>';
   if (R.featClips) { clips(); hl(); }
@@ -153,7 +154,7 @@ async function delGame() {
   if (m === 'video') openGame(G.id);
   else { G = null; $('#view').innerHTML = '<p class="dim">Partie supprimée.</p>'; loadList(); }
 }
-async function reveal(b) { res(await post('/api/ouvrir', b), 'Dossier ouvert.'); }
+async function reveal(b) { const r = await post('/api/ouvrir', b); say(r.error ? 'Impossible d\'ouvrir le dossier de ce fichier.' : 'Dossier ouvert.', !!r.error); }
 
 // ---- Clips et FFmpeg ----
 async function ffmpeg(go) {
@@ -178,7 +179,7 @@ async function follow(fn, el, what) {
   const j = await fn(), b = $(el);
   if (!b) return;
   const p = Math.round((j.progress || 0) * 100);
-  if (j.state === 'ok') { b.innerHTML = `<p class="ok">${what} prêt${j.name ? ' : ' + h(j.name) : ''}. ${h(j.note)}</p>`; reloadGame(); }
+  if (j.state === 'ok') { b.innerHTML = `<p class="ok">${what} prêt${j.name ? ' : ' + h(j.name) : ''}.</p><p style="white-space: pre-wrap">${h(j.note)}</p>`; reloadGame(); }
   else if (j.error || j.state === 'erreur' || j.state === 'inconnu') b.innerHTML = `<p class="err">${h(j.error || what + ' : travail ' + j.state + '.')}</p>`;
   else { b.innerHTML = `${what} : ${h(j.step || j.state)} <progress max="100" value="${p}"></progress> ${p} % <small>${h(j.note)}</small>`; setTimeout(() => follow(fn, el, what), 1000); }
 }
@@ -192,7 +193,9 @@ function clips() {
 function playClip(n) { const v = $('#cvid'); v.hidden = false; v.src = '/clip/' + G.id + '/' + n; v.play(); }
 async function clipAct(a, n, ok) {
   if (a === 'supprimer' && !confirm('Supprimer ce clip ?')) return;
-  if (res(await post('/api/clip/' + a, { id: G.id, n }), ok) && a === 'supprimer') reloadGame();
+  const r = await post('/api/clip/' + a, { id: G.id, n });
+  if (a === 'copier' && r.ok === false) r.error = 'Copie du clip impossible.';
+  if (res(r, ok) && a === 'supprimer') reloadGame();
 }
 
 // ---- Moments forts ----
@@ -232,6 +235,7 @@ async function engine(go) {
     : busy ? `Moteur de sous-titres : ${h(e.phase)} <progress max="${e.total > 0 ? e.total : 1}" value="${e.total > 0 ? e.bytes : 0}"></progress> ${mo(e.bytes || 0)}${e.total > 0 ? ' / ' + mo(e.total) : ''}`
     : `<p>Les sous-titres demandent le moteur whisper.cpp et son modèle (environ 600 Mo, téléchargés une fois).</p>
       ${e.error ? `<p class="err">${h(e.error)}</p>` : ''}<button onclick="engine(1)">Télécharger le moteur</button>`;
+  if (e.claude === false) b.innerHTML += '<p class="err">L\'outil Claude n\'est pas installé : montage et résumé indisponibles.</p>';
   if (busy) setTimeout(engine, 1500);
 }
 async function montage(n) { const r = await EDIT.montage(G.id, n); if (res(r, 'Montage lancé.')) follow(() => EDIT.job(r.job), '#ejob', 'Montage'); }
@@ -294,7 +298,7 @@ function obsShow(r, ok) {
 }
 async function obsCfg() { obsShow(await post('/api/obs/configurer'), 'OBS est configuré.'); }
 async function obsTest() { obsShow(await post('/api/obs/tester')); }
-async function obsPw() { obsShow(await post('/api/obs/motdepasse', { password: $('#opw').value })); R = await get('/api/reglages'); if (view === 'set') drawSet(); }
+async function obsPw() { const r = await post('/api/obs/motdepasse', { password: $('#opw').value }); R = await get('/api/reglages'); if (view === 'set') drawSet(); obsShow(r); }
 async function champs() {
   const c = await get('/api/ddragon/champions'), s = $('#champ');
   if (!s) return;
@@ -374,7 +378,7 @@ function show(v) {
   else { view = 'hist'; $('#view').innerHTML = '<p class="dim">Choisis une partie dans la liste.</p>'; }
 }
 $('#b-hist').onclick = () => show('hist');
-$('#b-set').onclick = () => show('set');
+$('#b-set').onclick = () => { show('set'); $('#view').scrollTop = 0; };
 $('#b-quit').onclick = quit;
 (async () => {
   R = await get('/api/reglages');
