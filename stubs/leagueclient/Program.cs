@@ -70,5 +70,5 @@ string lockfile = Path.Combine(dir, "lockfile");
 File.WriteAllText(lockfile, "LeagueClient:" + ux.Id + ":" + port + ":" + (args.Contains("--wrong-password") ? "x" + password : password) + ":https");
 Console.WriteLine("LCU sur https://127.0.0.1:" + port + ", lockfile " + lockfile);
 
-app.Lifetime.ApplicationStopping.Register(() => { try { ux.Kill(); File.Delete(lockfile); } catch { } });
+app.Lifetime.ApplicationStopping.Register(() => { try { ux.Kill(); ux.WaitForExit(); File.Delete(lockfile); } catch { } });
 await app.WaitForShutdownAsync();
