@@ -193,7 +193,7 @@ internal static class Program
             HttpListener l = new HttpListener();
             l.Prefixes.Add("http://localhost:" + p + "/"); // localhost seul : pas d'accès depuis le réseau
             try { l.Start(); Port = p; File.WriteAllText(PortFile, p.ToString(CultureInfo.InvariantCulture)); return l; }
-            catch (HttpListenerException) { l.Close(); }
+            catch (Exception) { l.Close(); } // Mono : SocketException si le port est pris
         }
         return null;
     }
