@@ -296,7 +296,7 @@ function obsShow(r, ok) {
   say(t, !r.ok);
   const e = $('#obsr'); if (e) { e.textContent = t; e.className = r.ok ? 'ok' : 'err'; }
 }
-async function obsCfg() { obsShow(await post('/api/obs/configurer'), 'OBS est configuré.'); }
+async function obsCfg() { const r = await post('/api/obs/configurer'); obsShow(r, r.message); }
 async function obsTest() { obsShow(await post('/api/obs/tester')); }
 async function obsPw() { const r = await post('/api/obs/motdepasse', { password: $('#opw').value }); R = await get('/api/reglages'); if (view === 'set') drawSet(); obsShow(r); }
 async function champs() {

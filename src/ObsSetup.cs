@@ -115,11 +115,8 @@ static class ObsSetup
             Directory.CreateDirectory(Path.GetDirectoryName(scenes));
             File.WriteAllText(scenes, JsonHelper.Write(coll), new UTF8Encoding(false));
 
-            bool running = IsRunning();
             Log.Write("OBS configuré (" + Dir + ", port " + port + ").");
-            return JsonHelper.New("ok", true, "dir", Dir, "port", port, "profile", Name, "scene", Name, "videosDir", videos,
-                "fps", fps, "quality", Settings.Str("quality"), "tracks", mic ? 4 : 2, "running", running,
-                "message", running ? "OBS est ouvert : ferme-le puis rouvre-le pour qu'il prenne ces réglages." : "OBS est prêt pour Riftplay.");
+            return JsonHelper.New("ok", true, "message", IsRunning() ? "OBS est ouvert : ferme-le puis rouvre-le pour qu'il prenne ces réglages." : "OBS est prêt pour Riftplay.");
         }
         catch (Exception e)
         {
@@ -134,8 +131,8 @@ static class ObsSetup
         problem = null;
         string err; int code;
         var pl = obs.Request("GetProfileList", null, 5000, out err, out code);
-        var sl = obs.Request("GetSceneCollectionList", null, 5000);
-        if (pl == null || sl == null) return "OBS ne donne pas ses profils : " + err;
+        var sl = obs.Request("GetSceneCollectionList", null, 5000, out string errS, out code);
+        if (pl == null || sl == null) return "OBS ne donne pas ses profils : " + (pl == null ? err : errS);
         if (!JsonHelper.List(pl, "profiles").Contains(Name)) return "le profil Riftplay manque dans OBS : clique sur « Configurer OBS » puis redémarre OBS.";
         string curP = JsonHelper.Str(pl, "currentProfileName"), curS = JsonHelper.Str(sl, "currentSceneCollectionName");
         if (force || curP != Name)

@@ -41,6 +41,26 @@ public class ClipsTests
         }
     }
 
+    // FFmpeg téléchargé depuis la doublure des hôtes web : empreinte SHA-256 juste, installé ; fausse, rien d'installé
+    [Fact]
+    public void FfmpegDownloadIsCheckedBeforeInstall()
+    {
+        foreach (bool wrong in new[] { false, true })
+            using (new WebHosts(wrong ? "--mauvaise-empreinte" : ""))
+            using (var host = new ProgramHost("--sans-processus"))
+            {
+                string text;
+                host.Call("POST", "/api/ffmpeg/telecharger", "{}", out text);
+                var st = JsonHelper.Obj(host.Get("/api/ffmpeg"));
+                for (int i = 0; i < 100 && (JsonHelper.Str(st, "state") == "téléchargement" || JsonHelper.Str(st, "state") == "extraction"); i++)
+                { Thread.Sleep(300); st = JsonHelper.Obj(host.Get("/api/ffmpeg")); }
+                Assert.Equal(wrong ? "erreur" : "ok", JsonHelper.Str(st, "state"));
+                Assert.Equal(!wrong, JsonHelper.Bool(st, "installed", wrong));
+                Assert.Equal(!wrong, File.Exists(Path.Combine(host.DataDir, "_local", "ffmpeg", "ffmpeg.exe")));
+                if (wrong) Assert.Equal("Téléchargement de ffmpeg impossible : le fichier téléchargé ne correspond pas à l'empreinte officielle.", JsonHelper.Str(st, "error"));
+            }
+    }
+
     static string Clip(ProgramHost host, string id, double start, double end, string format = "169")
     {
         string text;

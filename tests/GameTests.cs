@@ -165,4 +165,32 @@ public class GameTests
             Assert.Single(J.Read(host.Get("/api/parties")) as object[]);
         }
     }
+
+    // nettoyage 20 s après le démarrage (cleanupDays : 30) : vidéo de 40 jours supprimée, sauf partie étoilée ; la récente reste
+    [Fact]
+    public void OldVideosAreCleanedUpUnlessStarred()
+    {
+        using (var host = new ProgramHost("--sans-processus"))
+        {
+            Directory.CreateDirectory(Path.Combine(host.DataDir, "parties"));
+            var times = new[] { DateTimeOffset.Now.AddDays(-40), DateTimeOffset.Now.AddDays(-40).AddMinutes(1), DateTimeOffset.Now.AddDays(-20) };
+            var games = times.Select(at => at.ToString("yyyy-MM-dd_HH-mm-ss")).ToArray();
+            for (int i = 0; i < 3; i++)
+            {
+                string video = Path.Combine(host.DataDir, games[i] + ".mp4");
+                File.WriteAllText(video, "vidéo");
+                File.WriteAllText(Path.Combine(host.DataDir, "parties", games[i] + ".json"), J.Write(J.New("id", games[i],
+                    "startedAt", times[i].ToString("o"), "star", i == 1, "video", J.New("status", "ok", "path", video))));
+            }
+            Func<int, string> status = i => J.Str(J.GetDictionary(J.Obj(host.Get("/api/partie/" + games[i])), "video"), "status");
+            for (int s = 0; s < 60 && status(0) == "ok"; s++) Thread.Sleep(500);
+            Assert.Equal("nettoyée", status(0));
+            Assert.False(File.Exists(Path.Combine(host.DataDir, games[0] + ".mp4")));
+            for (int i = 1; i < 3; i++)
+            {
+                Assert.Equal("ok", status(i));
+                Assert.True(File.Exists(Path.Combine(host.DataDir, games[i] + ".mp4")));
+            }
+        }
+    }
 }

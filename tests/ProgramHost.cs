@@ -36,19 +36,26 @@ sealed class ProgramHost : IDisposable
 
     public HttpStatusCode Call(string method, string path, string body, out string text)
     {
+        byte[] data; string type;
+        var code = Send(method, path, Encoding.UTF8.GetBytes(body ?? "{}"), out data, out type);
+        text = Encoding.UTF8.GetString(data);
+        return code;
+    }
+
+    public HttpStatusCode Send(string method, string path, byte[] body, out byte[] data, out string type)
+    {
         var req = (HttpWebRequest)WebRequest.Create("http://localhost:" + Port + path);
         req.Method = method; req.Proxy = null; req.Timeout = 60000;
         if (method == "POST")
         {
             req.Headers["X-Riftplay"] = "1";
-            byte[] b = Encoding.UTF8.GetBytes(body ?? "{}");
-            using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length);
+            using (var s = req.GetRequestStream()) s.Write(body, 0, body.Length);
         }
         HttpWebResponse res;
         try { res = (HttpWebResponse)req.GetResponse(); }
         catch (WebException e) when (e.Response != null) { res = (HttpWebResponse)e.Response; }
-        using (res) using (var r = new StreamReader(res.GetResponseStream(), Encoding.UTF8))
-        { text = r.ReadToEnd(); return res.StatusCode; }
+        using (res) using (var ms = new MemoryStream())
+        { res.GetResponseStream().CopyTo(ms); data = ms.ToArray(); type = res.ContentType; return res.StatusCode; }
     }
 
     public string Get(string path) { string t; Call("GET", path, null, out t); return t; }
@@ -58,5 +65,28 @@ sealed class ProgramHost : IDisposable
         try { string t; Call("POST", "/api/quitter", null, out t); } catch { }
         if (!process.WaitForExit(10000)) try { process.Kill(); } catch { }
         try { Directory.Delete(DataDir, true); } catch { }
+    }
+}
+
+// La doublure des hôtes web (stubs/webhosts, préparée en root par setup.sh) sur 127.0.0.1:443, arrêtée à la fin.
+sealed class WebHosts : IDisposable
+{
+    readonly Process process;
+
+    public WebHosts(string args = "")
+    {
+        process = Process.Start(new ProcessStartInfo("dotnet", "\"" + ProgramHost.Root + "/stubs/webhosts/bin/Debug/net10.0/webhosts.dll\" " + args)
+            { UseShellExecute = false, RedirectStandardOutput = true });
+        for (int i = 0; i < 100 && !process.HasExited; i++)
+        {
+            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", 443)) return; } catch { Thread.Sleep(200); }
+        }
+        throw new Exception("La doublure des hôtes web ne démarre pas (setup.sh lancé ? port 443 libre ?).");
+    }
+
+    public void Dispose()
+    {
+        try { process.Kill(); } catch { }
+        process.WaitForExit(10000);
     }
 }
