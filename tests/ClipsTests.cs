@@ -20,9 +20,7 @@ public class ClipsTests
             Assert.Equal("ffmpeg n'est pas encore téléchargé.", Clip(host, id, 0, 2));
             string dir = Path.Combine(host.DataDir, "_local", "ffmpeg");
             Directory.CreateDirectory(dir);
-            // ProgramHost.Root suit la copie fantôme de xunit : la racine vient de CodeBase
-            string root = Path.GetFullPath(new System.Uri(typeof(ClipsTests).Assembly.CodeBase).LocalPath + "/../../../../..");
-            File.Copy(Path.Combine(root, "stubs/ffmpeg/bin/Debug/net48/ffmpeg.exe"), Path.Combine(dir, "ffmpeg.exe"));
+            File.Copy(Path.Combine(ProgramHost.Root, "stubs/ffmpeg/bin/Debug/net48/ffmpeg.exe"), Path.Combine(dir, "ffmpeg.exe"));
             Assert.Equal("Vidéo introuvable.", Clip(host, "2026-01-02_20-30-01", 0, 2));
             Assert.Equal("Vidéo introuvable.", Clip(host, "../x", 0, 2));
             Assert.Equal("Début et fin du clip invalides.", Clip(host, id, -1, 2));
@@ -46,7 +44,7 @@ public class ClipsTests
     public void FfmpegDownloadIsCheckedBeforeInstall()
     {
         foreach (bool wrong in new[] { false, true })
-            using (new WebHosts(wrong ? "--mauvaise-empreinte" : ""))
+            using (new Stub("webhosts", 443, wrong ? "--mauvaise-empreinte" : ""))
             using (var host = new ProgramHost("--sans-processus"))
             {
                 string text;

@@ -9,10 +9,7 @@ using Xunit;
 // Éditeur : montage d'un clip et résumé de match par l'API du programme, doublures en place.
 public class EditTests
 {
-    // CodeBase : le dépôt d'origine, même quand le lanceur de tests copie l'assemblage ailleurs.
-    static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(EditTests).Assembly.CodeBase).LocalPath), "../../../.."));
-
-    static string Stub(string name, string exe) { return Path.Combine(Root, "stubs", name, "bin", "Debug", "net48", exe); }
+    static string Stub(string name, string exe) { return Path.Combine(ProgramHost.Root, "stubs", name, "bin", "Debug", "net48", exe); }
 
     static void Copy(string from, string to) { Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(from, to, true); }
 

@@ -11,9 +11,7 @@ using J = JsonHelper;
 // Une partie jouée par la doublure de l'API du jeu (stubs/live), suivie par le programme en mode test.
 public class GameTests
 {
-    // ProgramHost.Root suit la copie d'ombre de xunit sous Mono : la racine d'après le dossier de l'application
-    static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-    static readonly string Scenario = Path.Combine(Root, "stubs", "live", "partie.json");
+    static readonly string Scenario = Path.Combine(ProgramHost.Root, "stubs", "live", "partie.json");
 
     // la doublure, 1500 s de jeu à la vitesse donnée ; le scénario modifié par edit va dans les données de host
     static Process Live(ProgramHost host, int port, int speed, Action<Dictionary<string, object>> edit = null)
@@ -26,7 +24,7 @@ public class GameTests
             file = Path.Combine(host.DataDir, "partie.json");
             File.WriteAllText(file, J.Write(s));
         }
-        return Process.Start(new ProcessStartInfo("dotnet", "\"" + Root + "/stubs/live/bin/Debug/net10.0/live.dll\" \"" + file
+        return Process.Start(new ProcessStartInfo("dotnet", "\"" + ProgramHost.Root + "/stubs/live/bin/Debug/net10.0/live.dll\" \"" + file
             + "\" --port=" + port + " --speed=" + speed) { UseShellExecute = false, RedirectStandardOutput = true });
     }
 
@@ -146,7 +144,7 @@ public class GameTests
             // moments forts : les événements du scénario, placés sur la vidéo
             string ffmpeg = Path.Combine(host.DataDir, "_local", "ffmpeg", "ffmpeg.exe");
             Directory.CreateDirectory(Path.GetDirectoryName(ffmpeg));
-            File.Copy(Path.Combine(Root, "stubs/ffmpeg/bin/Debug/net48/ffmpeg.exe"), ffmpeg);
+            File.Copy(Path.Combine(ProgramHost.Root, "stubs/ffmpeg/bin/Debug/net48/ffmpeg.exe"), ffmpeg);
             Assert.Equal(HttpStatusCode.OK, host.Call("POST", "/api/moments/detecter", "{\"id\":\"" + id + "\"}", out t));
             var items = J.List(J.Obj(t), "items").Cast<Dictionary<string, object>>().ToList();
             Assert.Equal("Kill sur Darius|Double kill (Syndra, Kha'Zix)|Vol du dragon|Triple kill (Kai'Sa, Darius, Nautilus)",

@@ -1,35 +1,19 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
 public class ObsTests
 {
-    // ProgramHost.Root suit la copie fantôme de xunit sous Mono : on part du dossier d'origine (CodeBase)
-    static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(ObsTests).Assembly.CodeBase).LocalPath), "../../../.."));
-
-    // la doublure OBS (stubs/obs) sur un port, avec son dossier de configuration
-    static Process StartObs(string dir, int port)
-    {
-        Directory.CreateDirectory(dir);
-        var p = Process.Start(new ProcessStartInfo("dotnet", "\"" + Root + "/stubs/obs/bin/Debug/net10.0/obs.dll\" \"--config=" + dir + "\" --port=" + port)
-            { UseShellExecute = false, RedirectStandardOutput = true });
-        for (int i = 0; i < 100; i++)
-        {
-            try { using (new TcpClient("127.0.0.1", port)) return p; } catch { Thread.Sleep(200); }
-        }
-        throw new Exception("la doublure OBS ne démarre pas");
-    }
-
     static string Post(ProgramHost h, string path, string body) { string t; h.Call("POST", path, body, out t); return t; }
 
     [Fact]
     public void ConfigureTestAndPasswordThroughTheApi()
     {
         string cfg = Path.Combine(Path.GetTempPath(), "obs-cfg-" + Guid.NewGuid().ToString("N"));
-        using (var obs = StartObs(cfg, 4463))
+        Directory.CreateDirectory(cfg);
+        using (new Stub("obs", 4463, "\"--config=" + cfg + "\" --port=4463"))
         using (var host = new ProgramHost("--obs-url=ws://127.0.0.1:4463", "\"--obs-config=" + cfg + "\""))
         try
         {
@@ -76,7 +60,7 @@ public class ObsTests
             r = JsonHelper.Obj(Post(host, "/api/obs/motdepasse", "{\"password\":\"" + pw + "\"}"));
             Assert.True(JsonHelper.Bool(r, "ok", false));
         }
-        finally { obs.Kill(); try { Directory.Delete(cfg, true); } catch { } }
+        finally { try { Directory.Delete(cfg, true); } catch { } }
     }
 
     [Fact]
@@ -88,7 +72,7 @@ public class ObsTests
         File.WriteAllText(Path.Combine(cfg, "global.ini"), "[OBSWebSocket]\nAuthRequired=true\nServerPassword=secret\n");
         File.WriteAllText(Path.Combine(cfg, "basic/profiles/Riftplay/basic.ini"),
             "[General]\nName=Riftplay\n[SimpleOutput]\nFilePath=" + videos + "\nRecTracks=15\n");
-        using (var obs = StartObs(cfg, 4464))
+        using (new Stub("obs", 4464, "\"--config=" + cfg + "\" --port=4464"))
         try
         {
             var c = new ObsClient();
@@ -125,6 +109,6 @@ public class ObsTests
             Assert.False(c.Connect("ws://127.0.0.1:4464", "faux", 5000));
             Assert.Contains("4009", c.LastError);
         }
-        finally { obs.Kill(); try { Directory.Delete(cfg, true); } catch { } }
+        finally { try { Directory.Delete(cfg, true); } catch { } }
     }
 }

@@ -68,20 +68,20 @@ sealed class ProgramHost : IDisposable
     }
 }
 
-// La doublure des hôtes web (stubs/webhosts, préparée en root par setup.sh) sur 127.0.0.1:443, arrêtée à la fin.
-sealed class WebHosts : IDisposable
+// Une doublure de stubs/ (programme dotnet) à l'écoute sur un port de 127.0.0.1, arrêtée à la fin.
+sealed class Stub : IDisposable
 {
     readonly Process process;
 
-    public WebHosts(string args = "")
+    public Stub(string name, int port, string args = "")
     {
-        process = Process.Start(new ProcessStartInfo("dotnet", "\"" + ProgramHost.Root + "/stubs/webhosts/bin/Debug/net10.0/webhosts.dll\" " + args)
+        process = Process.Start(new ProcessStartInfo("dotnet", "\"" + ProgramHost.Root + "/stubs/" + name + "/bin/Debug/net10.0/" + name + ".dll\" " + args)
             { UseShellExecute = false, RedirectStandardOutput = true });
         for (int i = 0; i < 100 && !process.HasExited; i++)
         {
-            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", 443)) return; } catch { Thread.Sleep(200); }
+            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) return; } catch { Thread.Sleep(200); }
         }
-        throw new Exception("La doublure des hôtes web ne démarre pas (setup.sh lancé ? port 443 libre ?).");
+        throw new Exception("La doublure " + name + " ne démarre pas sur le port " + port + " (port occupé ? webhosts : setup.sh lancé ?).");
     }
 
     public void Dispose()

@@ -42,8 +42,7 @@ public class ResultsTests : IDisposable
     void Client(bool wrongPassword)
     {
         string client = Path.Combine(dir, "client" + pids.Count), lockfile = Path.Combine(client, "lockfile");
-        // ProgramHost.Root suit la copie fantôme de xunit : on part de l'emplacement d'origine
-        string dll = Path.GetFullPath(new Uri(GetType().Assembly.CodeBase).LocalPath + "/../../../../../stubs/leagueclient/bin/Debug/net10.0/leagueclient.dll");
+        string dll = ProgramHost.Root + "/stubs/leagueclient/bin/Debug/net10.0/leagueclient.dll";
         pids.Add(Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + Path.Combine(dir, "matches.json") + "\" \"" + client + "\"" +
             (wrongPassword ? " --wrong-password" : "")) { UseShellExecute = false }).Id);
         Assert.True(Wait(() => File.Exists(lockfile)));
