@@ -75,6 +75,7 @@ internal static class Settings
                 if (File.Exists(FilePath))
                 {
                     Dictionary<string, object> file = JsonHelper.Obj(File.ReadAllText(FilePath, Encoding.UTF8));
+                    if (file == null) throw new FormatException("JSON invalide.");
                     if (file != null) foreach (KeyValuePair<string, object> kv in file) data[kv.Key] = kv.Value;
                     if (file != null && file.ContainsKey("videosDir") && !file.ContainsKey("featClips"))
                     {   // migration : ceux qui utilisaient déjà les vidéos conservent l'accès
@@ -83,7 +84,7 @@ internal static class Settings
                     if (JsonHelper.Str(data, "updateUrl") == OldUpdateUrl) data["updateUrl"] = DefaultUpdateUrl; // ancienne adresse
                 }
             }
-            catch (Exception ex) { Log.Write("parametres.json illisible : " + ex.Message); }
+            catch (Exception ex) { Log.Write("parametres.json illisible : " + ex.Message); return; }   // gardé tel quel, sans les valeurs par défaut par-dessus
             SaveLocked();   // écrit les valeurs par défaut au premier lancement
         }
     }
@@ -126,6 +127,8 @@ internal static class Settings
         bool autostartChanged = false;
         lock (Lock)
         {
+            // sur une copie, gardée seulement si tout est accepté
+            Dictionary<string, object> data = new Dictionary<string, object>(Settings.data);
             foreach (KeyValuePair<string, object> kv in changes)
             {
                 object v = kv.Value;
@@ -137,7 +140,8 @@ internal static class Settings
                             return "Dossier des vidéos invalide.";
                         try { Directory.CreateDirectory(dir); }
                         catch (Exception ex) { return "Impossible de créer ce dossier : " + ex.Message; }
-                        data["videosDir"] = Path.GetFullPath(dir).TrimEnd('\\');
+                        string full = Path.GetFullPath(dir);
+                        data["videosDir"] = full == Path.GetPathRoot(full) ? full : full.TrimEnd('\\');   // « D:\ » reste la racine
                         break;
                     case "cleanupDays": case "seekBack": case "stopDelay": case "obsPort":
                     case "fps": case "minFreeGb": case "themeBlur": case "themeDim":
@@ -188,6 +192,7 @@ internal static class Settings
                         return "Réglage inconnu : " + kv.Key;
                 }
             }
+            Settings.data = data;
             SaveLocked();
         }
         if (autostartChanged && !Program.TestMode) Setup.ApplyAutostart();

@@ -100,7 +100,8 @@ static class Updates {
       string old = Program.ExePath + ".old";
       if (File.Exists(old)) File.Delete(old);
       File.Move(Program.ExePath, old);
-      File.Copy(tmp, Program.ExePath);
+      try { File.Copy(tmp, Program.ExePath); }
+      catch { File.Delete(Program.ExePath); File.Move(old, Program.ExePath); throw; }   // l'exécutable reprend sa place
       File.Delete(tmp);
       Process.Start(new ProcessStartInfo(Program.ExePath, "--fond --apres-maj=" + Process.GetCurrentProcess().Id) { UseShellExecute = false });
       Log.Write("Mise à jour vers " + JsonHelper.Str(info, "version") + " : redémarrage.");

@@ -69,7 +69,11 @@ static class Highlights {
                     done++;
                     WaitNotInGame();
                     SetState("clip " + done + "/" + pick.Count);
-                    int ci = MakeClip(id, p.i, out string specErr);
+                    string key = id + "#" + p.i, specErr;
+                    lock (Lock) { if (!Busy.Add(key)) continue; }   // déjà en cours à la demande de l'écran
+                    int ci;
+                    try { ci = MakeClip(id, p.i, out specErr); }
+                    finally { lock (Lock) Busy.Remove(key); }
                     if (ci < 0) { Log.Write("Moment fort non coupé : " + specErr); continue; }
                     made.Add(JsonHelper.Str(p.m, "title"));
                     // Montage automatique : pour chaque moment fort coupé, on lance aussi le montage (si l'outil

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Net;
 using Xunit;
 
@@ -21,5 +23,20 @@ public class StartTests
             Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)e.Response).StatusCode);
             Assert.Equal(HttpStatusCode.OK, host.Call("POST", "/api/quitter", null, out text));
         }
+    }
+
+    // parametres.json illisible au démarrage : laissé tel quel, les valeurs par défaut restent en mémoire
+    [Fact]
+    public void UnreadableSettingsFileIsNotOverwritten()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "riftplay-reglages-" + Guid.NewGuid().ToString("N")), file = Path.Combine(dir, "parametres.json");
+        Program.DataDir = dir;
+        Program.LocalDir = Path.Combine(dir, "_local");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(file, "{\"cleanupDays\": 12; \"theme\": \"image\"}");
+        Settings.Load();
+        Assert.Equal("{\"cleanupDays\": 12; \"theme\": \"image\"}", File.ReadAllText(file));
+        Assert.Equal(30, Settings.Num("cleanupDays"));
+        Directory.Delete(dir, true);
     }
 }
