@@ -76,8 +76,8 @@ internal static class Settings
                 {
                     Dictionary<string, object> file = JsonHelper.Obj(File.ReadAllText(FilePath, Encoding.UTF8));
                     if (file == null) throw new FormatException("JSON invalide.");
-                    if (file != null) foreach (KeyValuePair<string, object> kv in file) data[kv.Key] = kv.Value;
-                    if (file != null && file.ContainsKey("videosDir") && !file.ContainsKey("featClips"))
+                    foreach (KeyValuePair<string, object> kv in file) data[kv.Key] = kv.Value;
+                    if (file.ContainsKey("videosDir") && !file.ContainsKey("featClips"))
                     {   // migration : ceux qui utilisaient déjà les vidéos conservent l'accès
                         data["featClips"] = true; data["featEdit"] = true;
                     }
@@ -127,7 +127,7 @@ internal static class Settings
         bool autostartChanged = false;
         lock (Lock)
         {
-            // sur une copie, gardée seulement si tout est accepté
+            // sur une copie (ce data masque Settings.data), gardée seulement si tout est accepté
             Dictionary<string, object> data = new Dictionary<string, object>(Settings.data);
             foreach (KeyValuePair<string, object> kv in changes)
             {
