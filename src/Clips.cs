@@ -109,7 +109,7 @@ static class Clips
             // L'empreinte est servie à part ; on la lit avant pour vérifier l'archive.
             string expected;
             var sreq = (HttpWebRequest)WebRequest.Create(ShaUrl);
-            sreq.UserAgent = "Riftplay/1.6.0"; sreq.Timeout = 20000;
+            sreq.UserAgent = "Riftplay/" + Program.Version; sreq.Timeout = 20000;
             using (var sres = sreq.GetResponse())
             using (var sr = new StreamReader(sres.GetResponseStream()))
                 expected = sr.ReadToEnd().Trim().Split(new[] { ' ', '\t', '\n' })[0].ToLowerInvariant();
@@ -118,7 +118,7 @@ static class Clips
             if (!Regex.IsMatch(expected, @"^[0-9a-f]{64}$")) throw new Exception("empreinte SHA-256 illisible.");
 
             var req = (HttpWebRequest)WebRequest.Create(ZipUrl);
-            req.UserAgent = "Riftplay/1.6.0"; req.Timeout = 30000; req.ReadWriteTimeout = 60000;
+            req.UserAgent = "Riftplay/" + Program.Version; req.Timeout = 30000; req.ReadWriteTimeout = 60000;
             using (var sha = SHA256.Create())
             {
                 using (var res = (HttpWebResponse)req.GetResponse())

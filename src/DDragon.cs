@@ -27,7 +27,7 @@ internal static class DDragon
             {
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://ddragon.leagueoflegends.com/api/versions.json");
                 req.Timeout = 8000;
-                req.UserAgent = "Riftplay/1.6.0";
+                req.UserAgent = "Riftplay/" + Program.Version;
                 using (WebResponse resp = req.GetResponse())
                 using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                 {
@@ -53,7 +53,7 @@ internal static class DDragon
             {   // locale fr : libellés des skins tels qu'ils apparaissent dans le jeu
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://ddragon.leagueoflegends.com/cdn/" + ver + "/data/fr_FR/" + file);
                 req.Timeout = 10000;
-                req.UserAgent = "Riftplay/1.6.0";
+                req.UserAgent = "Riftplay/" + Program.Version;
                 using (WebResponse resp = req.GetResponse())
                 using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                 {

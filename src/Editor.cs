@@ -64,7 +64,7 @@ static class Speech {
 
   static void Fetch(string url, string file, string expectedSha) {
     using (SHA256 sha = SHA256.Create())
-    using (System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse) Request(url).GetResponse())
+    using (HttpWebResponse resp = (HttpWebResponse) Request(url).GetResponse())
     using (Stream net = resp.GetResponseStream())
     using (FileStream fs = new FileStream(file, FileMode.Create, FileAccess.Write)) {
       lock (Lock) { bytes = 0; total = resp.ContentLength; }
@@ -87,7 +87,7 @@ static class Speech {
       if (!File.Exists(Exe)) {
         HttpWebRequest wr = Request(ReleasesUrl); wr.Accept = "application/vnd.github+json";
         string json;
-        using (System.Net.WebResponse resp = wr.GetResponse())
+        using (WebResponse resp = wr.GetResponse())
         using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) json = sr.ReadToEnd();
         string url = null, digest = null, tag = null;
         foreach (JObj rel in (JsonHelper.Read(json) as object[] ?? new object[0]).OfType<JObj>()) {

@@ -67,14 +67,14 @@ internal static class JsonHelper
     public static string Str(Dictionary<string, object> d, string key)
     {
         object v = Get(d, key);
-        return v == null ? null : (v as string ?? System.Convert.ToString(v, CultureInfo.InvariantCulture));
+        return v == null ? null : (v as string ?? Convert.ToString(v, CultureInfo.InvariantCulture));
     }
 
     public static double Num(Dictionary<string, object> d, string key, double fallback = 0)
     {
         object v = Get(d, key);
         if (v == null || v is bool) return fallback;
-        try { return System.Convert.ToDouble(v, CultureInfo.InvariantCulture); }
+        try { return Convert.ToDouble(v, CultureInfo.InvariantCulture); }
         catch { return fallback; }
     }
 

@@ -65,7 +65,7 @@ internal static class Program
         // logiques. Sans ça la barre s'affichait à 63 px « sur » 100 px = 38 px fantômes.
         try { SetProcessDPIAware(); } catch { }
         Application.EnableVisualStyles();
-        try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)15360; } // TLS 1.2/1.3 ; requis par l'API Riot
+        try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; } // TLS 1.2/1.3 ; requis par l'API Riot
         catch (NotSupportedException) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
         ServicePointManager.DefaultConnectionLimit = 16; // plusieurs lots de vignettes en parallèle
 
@@ -177,7 +177,7 @@ internal static class Program
             Updates.Start();
         }
         Clips.CleanTemp();
-        new Thread(() => { System.Threading.Thread.Sleep(20000); Games.Cleanup(); }) { IsBackground = true }.Start();
+        new Thread(() => { Thread.Sleep(20000); Games.Cleanup(); }) { IsBackground = true }.Start();
         if (!noWindow) OpenWindow(Port);
         if (TestMode) QuitEvent.WaitOne(); else Tray.Run(); // zone de notification = arrêt propre
         Log.Write("Arrêt demandé.");
@@ -348,7 +348,7 @@ internal static class Program
                 case "/api/desinstaller": SendJson(res, 200, JsonHelper.New("ok", Setup.StartUninstall())); return;
                 case "/api/quitter":
                     SendJson(res, 200, JsonHelper.New("ok", true));
-                    new Thread(() => { System.Threading.Thread.Sleep(300); RequestQuit(); }) { IsBackground = true }.Start();
+                    new Thread(() => { Thread.Sleep(300); RequestQuit(); }) { IsBackground = true }.Start();
                     return;
             }
         }

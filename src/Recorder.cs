@@ -227,7 +227,7 @@ class Recorder
             req.KeepAlive = true;
             req.ServerCertificateValidationCallback = AcceptLocalRiot;
             using (var response = (HttpWebResponse)req.GetResponse())
-            using (var sr = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8))
+            using (var sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
             {
                 status = (int)response.StatusCode;
                 return JsonHelper.Read(sr.ReadToEnd());
@@ -268,7 +268,7 @@ class Recorder
         game = Games.Load(gameId);
         bool resumed = game != null;
         if (!resumed) game = JsonHelper.New(
-            "id", gameId, "app", "Riftplay 1.6.0",
+            "id", gameId, "app", "Riftplay " + Program.Version,
             "startedAt", Games.Now(),
             "mode", JsonHelper.Str(stats, "gameMode"), "mapNumber", JsonHelper.Num(stats, "mapNumber", 0), "mapName", JsonHelper.Str(stats, "mapName"),
             "player", JsonHelper.New("riotId", player, "gameName", JsonHelper.Str(active, "riotIdGameName"), "summonerName", JsonHelper.Str(active, "summonerName")),
@@ -592,7 +592,7 @@ class Recorder
 
         video["status"] = "enregistrement";
         video["recStartedAt"] = Games.Now();                 // syncs relatifs a cet instant
-        video["audioMode"] = own ? (string)null : Settings.Str("audioMode");
+        video["audioMode"] = own ? null : Settings.Str("audioMode");
         video["gameTimeAtStart"] = Math.Round(gameTime + (DateTime.UtcNow - gameTimeAt).TotalSeconds, 2);
         obsState = "enregistre";
         Log.Write("Rec lancé" + (confirmed ? "" : " (confirmation d'OBS non reçue)") + " à t=" + gameTime.ToString("0.0", CultureInfo.InvariantCulture) + " s.");

@@ -106,7 +106,7 @@ internal static class Settings
     public static double Num(string key) { lock (Lock) { return JsonHelper.Num(data, key, JsonHelper.Num(Defaults(), key, 0)); } }
     public static bool Bool(string key) { lock (Lock) { return JsonHelper.Bool(data, key, JsonHelper.Bool(Defaults(), key, false)); } }
     public static string VideosDir { get { return Str("videosDir"); } }
-    public static string[] IgnoredModes { get { lock (Lock) { return JsonHelper.List(data, "ignoredModes").Select(o => System.Convert.ToString(o, CultureInfo.InvariantCulture)).ToArray(); } } }
+    public static string[] IgnoredModes { get { lock (Lock) { return JsonHelper.List(data, "ignoredModes").Select(o => Convert.ToString(o, CultureInfo.InvariantCulture)).ToArray(); } } }
 
     // Pour l'interface : aucun mot de passe, indicateur de présence.
     public static Dictionary<string, object> Public()
@@ -147,7 +147,7 @@ internal static class Settings
                     case "fps": case "minFreeGb": case "themeBlur": case "themeDim":
                     case "highlightsCount":
                         double n;
-                        try { n = System.Convert.ToDouble(v, CultureInfo.InvariantCulture); }
+                        try { n = Convert.ToDouble(v, CultureInfo.InvariantCulture); }
                         catch { return "Valeur invalide pour " + kv.Key + "."; }
                         if (kv.Key == "fps" && n != 30 && n != 60 && n != 120) return "Images par seconde : 30, 60 ou 120.";
                         if (kv.Key == "obsPort" && (n < 1 || n > 65535)) return "Port OBS invalide.";

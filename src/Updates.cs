@@ -49,7 +49,7 @@ static class Updates {
       lastCheck = DateTime.UtcNow;
     }
     try {
-      Dictionary<string, object> v = JsonHelper.Obj(Get((Settings.Str("updateUrl") ?? Program.DataUrl + "/version.json")));
+      Dictionary<string, object> v = JsonHelper.Obj(Get(Settings.Str("updateUrl") ?? Program.DataUrl + "/version.json"));
       lock (Lock) {
         latest = (v != null && Compare(JsonHelper.Str(v, "version"), Program.Version) > 0) ? v : null;
         if (state == "erreur" || state == "idle") { state = "idle"; error = null; }
