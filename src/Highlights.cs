@@ -16,7 +16,7 @@ static class Highlights {
     // On (re)programme l'analyse de cette partie.
     public static void After(string id)
     {
-        if (Program.TestMode && !Program.ForceHighlights) return;  // pas d'enregistreur d'écran en test ; un bouton mock peut l'autoriser
+        if (Program.TestMode && !Program.ForceHighlights) return;  // pas d'enregistreur d'écran en test ; --moments-forts l'autorise
         if (!Settings.Bool("highlightsAuto") || !Settings.Bool("featClips")) return;
         lock (Lock)
         {
@@ -69,12 +69,12 @@ static class Highlights {
                     done++;
                     WaitNotInGame();
                     SetState("clip " + done + "/" + pick.Count);
-                    string key = id + "#" + p.i, specErr;
+                    string key = id + "#" + p.i, err;
                     lock (Lock) { if (!Busy.Add(key)) continue; }   // déjà en cours à la demande de l'écran
                     int ci;
-                    try { ci = MakeClip(id, p.i, out specErr); }
+                    try { ci = MakeClip(id, p.i, out err); }
                     finally { lock (Lock) Busy.Remove(key); }
-                    if (ci < 0) { Log.Write("Moment fort non coupé : " + specErr); continue; }
+                    if (ci < 0) { Log.Write("Moment fort non coupé : " + err); continue; }
                     made.Add(JsonHelper.Str(p.m, "title"));
                     // Montage automatique : pour chaque moment fort coupé, on lance aussi le montage (si l'outil
                     // et la voix sont installés). Secondaire : si le montage échoue, le clip plein, lui, est déjà là.
@@ -84,7 +84,7 @@ static class Highlights {
                             WaitNotInGame();
                             SetState("montage " + done + "/" + pick.Count);
                             try { Edit.AutoMontage(id, ci); }
-                            catch (Exception le) { Log.Write("Montage auto du moment fort impossible : " + le.Message); }
+                            catch (Exception e) { Log.Write("Montage auto du moment fort impossible : " + e.Message); }
                         }
                 }
                 if (made.Count > 0)
@@ -147,7 +147,7 @@ static class Highlights {
         {
             var fresh = Games.Load(id);
             var its = JsonHelper.List(JsonHelper.GetDictionary(fresh, "highlights"), "items").OfType<Dictionary<string, object>>().ToList();
-            if (i < its.Count) { its[i]["clip"] = ci; var hh = JsonHelper.GetDictionary(fresh, "highlights"); hh["items"] = its.Cast<object>().ToArray(); Games.Save(fresh); }
+            if (i < its.Count) { its[i]["clip"] = ci; var hl = JsonHelper.GetDictionary(fresh, "highlights"); hl["items"] = its.Cast<object>().ToArray(); Games.Save(fresh); }
         }
         return ci;
     }
@@ -298,7 +298,7 @@ static class Highlights {
         if (multi != null) core = multi.Text + (kills.Count > 1 && kills.Count <= 3 ? " (" + string.Join(", ", kills.Select(k => k.Text).Distinct()) + ")" : "") + (obj != null ? " + vol du " + obj.Text : "");
         else if (obj != null) core = "Vol du " + obj.Text;
         else if (kills.Count == 1) core = "Kill sur " + kills[0].Text;
-            else if (kills.Count > 1) core = kills.Count + " kills (" + string.Join(", ", kills.Select(k => k.Text).Distinct().Take(3)) + ")";
+        else if (kills.Count > 1) core = kills.Count + " kills (" + string.Join(", ", kills.Select(k => k.Text).Distinct().Take(3)) + ")";
         else if (grp.Any(m => m.Kind == "objectif")) { var o = grp.First(m => m.Kind == "objectif"); core = o.Text.Substring(0, 1).ToUpper() + o.Text.Substring(1); }
         else if (grp.Any(m => m.Kind == "assist")) core = "Combat : " + grp.Count(m => m.Kind == "assist") + " assist" + (grp.Count(m => m.Kind == "assist") > 1 ? "s" : "");
         else { if (hasVoice) return "Gros moment au micro"; core = "Action"; }

@@ -28,7 +28,7 @@ internal static class Program
     // live viennent de la ligne de commande.
     public static bool TestMode;
     public static bool SkipProcessCheck; // mode test : le démarrage ne dépend pas du client
-    public static bool ForceHighlights; // mode test : rend le bouton des Moments d'intérêt visible
+    public static bool ForceHighlights; // mode test : les moments forts se cherchent aussi après chaque partie
     public static string ObsUrlOverride; // mode test : la mire locale à ouvrir (OBS n'est pas lancé)
     public static string ObsConfigOverride; // mode test : dossier contenant les *.ini OBS (hors AppData réel)
     public static int Port;
