@@ -50,7 +50,7 @@ class ObsClient
         }
         catch (Exception e)
         {
-            LastError = "Connexion à OBS impossible (" + url + ") : " + (e.GetBaseException().Message);
+            LastError = "Connexion à OBS impossible (" + url + ") : " + e.GetBaseException().Message;
             Close();
             return false;
         }
